@@ -1,0 +1,37 @@
+using System.Security.Cryptography.X509Certificates;
+using Misaria.Norterel.Standalone.Common.Security.Certificate;
+using Xunit;
+
+namespace Misaria.Norterel.Standalone.Common.Tests
+{
+    public class CertificateTests
+    {
+        [Fact]
+        public void ServerCertificateIsInstalledWhenMissing()
+        {
+            var root = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var certificate = ServerCertificateUtils.LoadServerCertificate();
+            root.Open(OpenFlags.ReadWrite);
+            try
+            {
+                root.Remove(certificate);
+                Assert.False(ServerCertificateUtils.ServerCertificateInstalled);
+
+                ServerCertificateUtils.InstallServerCertificate();
+                Assert.True(ServerCertificateUtils.ServerCertificateInstalled);
+            }
+            finally
+            {
+                root.Remove(certificate);
+                root.Close();
+            }
+        }
+
+        [Fact]
+        public void ClientKeyPersistsAcrossReads()
+        {
+            string first = ClientCertificateUtils.CryptoServiceProvider.ToXmlString(false);
+            Assert.Equal(first, ClientCertificateUtils.CryptoServiceProvider.ToXmlString(false));
+        }
+    }
+}
