@@ -9,21 +9,21 @@ namespace Misaria.Norterel.Standalone.Common.Tests
         [Fact]
         public void ServerCertificateIsInstalledWhenMissing()
         {
-            var root = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             var certificate = ServerCertificateUtils.LoadServerCertificate();
-            root.Open(OpenFlags.ReadWrite);
-            try
+            using (var root = ServerCertificateUtils.OpenRootStore(OpenFlags.ReadWrite))
             {
-                root.Remove(certificate);
-                Assert.False(ServerCertificateUtils.ServerCertificateInstalled);
+                try
+                {
+                    root.Remove(certificate);
+                    Assert.False(ServerCertificateUtils.ServerCertificateInstalled);
 
-                ServerCertificateUtils.InstallServerCertificate();
-                Assert.True(ServerCertificateUtils.ServerCertificateInstalled);
-            }
-            finally
-            {
-                root.Remove(certificate);
-                root.Close();
+                    ServerCertificateUtils.InstallServerCertificate();
+                    Assert.True(ServerCertificateUtils.ServerCertificateInstalled);
+                }
+                finally
+                {
+                    root.Remove(certificate);
+                }
             }
         }
 

@@ -41,7 +41,7 @@ namespace Misaria.Norterel.Standalone.Common.Security.Certificate
             }
         }
 
-        private static X509Store OpenRootStore(OpenFlags flags)
+        internal static X509Store OpenRootStore(OpenFlags flags)
         {
             var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             store.Open(flags);
