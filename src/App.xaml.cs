@@ -236,10 +236,17 @@ namespace Misaria.Norterel.Standalone.Setup
                                         {
                                             continue;
                                         }
-                                        process.Kill();
-                                        // Waits for each process to end, so none of them is still
-                                        // running when the next name is searched.
-                                        process.WaitForExit();
+                                        try
+                                        {
+                                            process.Kill();
+                                            // Waits for each process to end, so none of them is
+                                            // still running when the next name is searched.
+                                            process.WaitForExit();
+                                        }
+                                        catch (InvalidOperationException)
+                                        {
+                                            // It exited by itself after it was listed.
+                                        }
                                     }
                                 }
                             }
@@ -558,11 +565,16 @@ namespace Misaria.Norterel.Standalone.Setup
                 String name = null;
                 try
                 {
-                    // MainModule throws Win32Exception for processes this account cannot inspect;
+                    // MainModule throws Win32Exception for processes this account cannot inspect
+                    // and InvalidOperationException for one that has exited since it was listed;
                     // those get an empty name and are skipped.
                     name = p.MainModule.FileName;
                 }
                 catch (Win32Exception ignore)
+                {
+                    name = "";
+                }
+                catch (InvalidOperationException)
                 {
                     name = "";
                 }
