@@ -65,11 +65,8 @@ namespace Misaria.Norterel.Standalone.Setup
             // Expect:100-continueの送信を無効にする
             ServicePointManager.Expect100Continue = false;
 
-            // These are the SecurityProtocolType flag values for TLS 1.0, 1.1 and 1.2, combined
-            // with OR so that all three are enabled.
-            int securityProtocol = 3072 | 768 | 192;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(securityProtocol);
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(securityProtocol);
+            // TLS 1.0, 1.1 and 1.2 are all enabled.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
 
 
             // ソフトウェアレンダリング
