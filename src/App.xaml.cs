@@ -416,7 +416,7 @@ namespace Misaria.Norterel.Standalone.Setup
             {
                 // The elevated start runs the same executable with the quoted argument string
                 // built above.
-                result = EnvironmentUtils.RunElevated(Assembly.GetExecutingAssembly().Location, string.Join(" ", pureArgList.ToArray()), true);
+                result = EnvironmentUtils.RunElevated(exePath, param, true);
                 return result;
             }
             catch (Exception uex)
