@@ -453,9 +453,7 @@ namespace Misaria.Norterel.Standalone.Setup
                 }
 
                 //  指定されたカルチャリソースの取得
-                ResourceDictionary resource = null;
-
-                resource = GetMessageResource(cultureCode);
+                ResourceDictionary resource = GetMessageResource(cultureCode);
                 if (resource == null && cultureCode.Contains("-"))
                 {
                     // fr-FRの場合fr以下が無い場合の対応
